@@ -1,0 +1,78 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Fendavia
+{
+    /// <summary>
+    /// Wraps an external encryptor executable; the mode letter, both paths and the key go on the
+    /// command line separated by ';'.
+    /// </summary>
+    static class EncryptionOld
+    {
+        private const string key = "<ENCRYPTION_KEY>";
+
+        public static bool EncryptFile(string inputFile, string cryptFile)
+        {
+            try
+            {
+                ProcessStartInfo processStartInfo = new ProcessStartInfo();
+                processStartInfo.Arguments =
+                    "E;" +
+                    inputFile +
+                    ";" +
+                    cryptFile +
+                    ";" +
+                    "<ENCRYPTION_KEY_PREFIX>" +
+                    key;
+                // The tool is looked up in the current working directory, not the program folder.
+                processStartInfo.FileName = System.IO.Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
+                Process EncProcess = new Process();
+                EncProcess.StartInfo = processStartInfo;
+                EncProcess.Start();
+                // Waits at most six minutes, then kills the tool.
+                EncProcess.WaitForExit(360000);
+                if (!EncProcess.HasExited)
+                {
+                    EncProcess.Kill();
+                }
+
+                // True means the tool was started, not that it succeeded; its exit code is never
+                // read.
+                return true;
+            }
+            catch (Exception ex)
+            {
+                return false;
+            }
+        }
+
+        public static void DecryptFile(string inputFile, string fsDrypt)
+        {
+            try
+            {
+                ProcessStartInfo processStartInfo = new ProcessStartInfo();
+                processStartInfo.Arguments =
+                    "D;" +
+                    inputFile +
+                    ";" +
+                    fsDrypt +
+                    ";" +
+                    "<ENCRYPTION_KEY_PREFIX>" +
+                    key;
+                processStartInfo.FileName = System.IO.Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
+                Process EncProcess = new Process();
+                EncProcess.StartInfo = processStartInfo;
+                EncProcess.Start();
+                EncProcess.WaitForExit(360000);
+                if (!EncProcess.HasExited)
+                {
+                    EncProcess.Kill();
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+}
