@@ -159,12 +159,12 @@ namespace Fendavia
 
                     wl = new tblWorklist()
                     {
-                        RequestedProcedureID = procedureStep.GetSingleValueOrDefault(DicomTag.RequestedProcedureID, ""),
-                        RequestedProcedureDescr = procedureStep.GetSingleValueOrDefault(DicomTag.RequestedProcedureDescription, ""),
+                        RequestedProcedureID = ds.GetSingleValueOrDefault(DicomTag.RequestedProcedureID, ""),
+                        RequestedProcedureDescr = ds.GetSingleValueOrDefault(DicomTag.RequestedProcedureDescription, ""),
                         ScheduledProcedureStepID = procedureStep.GetSingleValueOrDefault(DicomTag.ScheduledProcedureStepID, ""),
                         ScheduledProcedureStepDescr = procedureStep.GetSingleValueOrDefault(DicomTag.ScheduledProcedureStepDescription, ""),
                         AppDateTime = datetime,
-                        Modality = ds.GetSingleValueOrDefault(DicomTag.Modality, ""),
+                        Modality = procedureStep.GetSingleValueOrDefault(DicomTag.Modality, ""),
                         BodyPart = ds.GetSingleValueOrDefault(DicomTag.BodyPartExamined, ""),
                         Study = new tblStudy()
                         {

@@ -12,7 +12,7 @@ namespace Fendavia
     {
         static object locker;
 
-        static readonly string LogFolder = ".\\Logs";
+        static readonly string LogFolder = Path.Combine(".", "Logs");
 
         static Logger()
         {

@@ -1,0 +1,9 @@
+namespace Fendavia
+{
+    public enum LogLevel
+    {
+        Debug,
+        Info,
+        Error
+    }
+}
