@@ -28,11 +28,12 @@ namespace Dicom
             PatientName = new DicomTag(0x00100010), PatientID = new DicomTag(0x00100020), PatientBirthDate = new DicomTag(0x00100030),
             PatientSex = new DicomTag(0x00100040), OtherPatientIDsSequence = new DicomTag(0x00101002, true),
             BodyPartExamined = new DicomTag(0x00180015), StudyInstanceUID = new DicomTag(0x0020000D),
-            RequestedProcedureDescription = new DicomTag(0x00321060), ScheduledStationAETitle = new DicomTag(0x00400001),
+            RequestedProcedureDescription = new DicomTag(0x00321060),
             ScheduledProcedureStepStartDate = new DicomTag(0x00400002), ScheduledProcedureStepStartTime = new DicomTag(0x00400003),
             ScheduledProcedureStepDescription = new DicomTag(0x00400007), ScheduledProcedureStepID = new DicomTag(0x00400009),
-            ScheduledStationName = new DicomTag(0x00400010), ScheduledProcedureStepSequence = new DicomTag(0x00400100, true),
-            RequestedProcedureID = new DicomTag(0x00401001);
+            ScheduledProcedureStepSequence = new DicomTag(0x00400100, true), RequestedProcedureID = new DicomTag(0x00401001);
+
+        internal static readonly DicomTag ScheduledStationAETitle = new DicomTag(0x00400001), ScheduledStationName = new DicomTag(0x00400010);
 
         public override string ToString()
         {
