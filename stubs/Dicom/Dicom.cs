@@ -66,6 +66,11 @@ namespace Dicom
             return this;
         }
 
+        internal ushort Number(uint tag)
+        {
+            return BitConverter.ToUInt16((byte[])Items[tag]);
+        }
+
         internal string Text(uint tag)
         {
             return Items.TryGetValue(tag, out var v) && v is byte[] b ? Encoding.GetString(b).Trim(' ', '\0') : null;
@@ -249,10 +254,7 @@ namespace Dicom
             int pos = 132, end = 144 + BitConverter.ToInt32(b, 140);
             var meta = DicomIO.Read(b, ref pos, end, false, Encoding.ASCII);
             var syntax = new DicomTransferSyntax(meta.Text(0x00020010));
-            var dataset = DicomIO.Read(b, ref pos, b.Length, syntax.IsImplicit, fallbackEncoding);
-            dataset.Raw = b[end..];
-            dataset.Syntax = syntax;
-            return new DicomFile(meta.Text(0x00020002), meta.Text(0x00020003), dataset);
+            return new DicomFile(meta.Text(0x00020002), meta.Text(0x00020003), DicomIO.Parse(b[end..], syntax, fallbackEncoding));
         }
 
         public void Save(string path)

@@ -59,6 +59,15 @@ namespace Dicom.IO
             return ds;
         }
 
+        internal static DicomDataset Parse(byte[] data, DicomTransferSyntax syntax, Encoding encoding)
+        {
+            int pos = 0;
+            var ds = Read(data, ref pos, data.Length, syntax.IsImplicit, encoding);
+            ds.Raw = data;
+            ds.Syntax = syntax;
+            return ds;
+        }
+
         internal static byte[] Write(DicomDataset ds)
         {
             var m = new MemoryStream();

@@ -95,7 +95,7 @@ namespace Dicom.Network
 
         internal static DicomStatus StatusOf(DicomDataset command)
         {
-            return new DicomStatus(BitConverter.ToUInt16((byte[])command.Items[0x00000900]));
+            return new DicomStatus(command.Number(0x00000900));
         }
     }
 
@@ -309,12 +309,8 @@ namespace Dicom.Network
                     var control = pdu[p + 5];
                     ((control & 1) == 1 ? commandBytes : dataBytes).Write(pdu, p + 6, BE(pdu, p, 4) - 2);
                     if (control == 3)
-                    {
-                        int pos = 0;
-                        var c = commandBytes.ToArray();
-                        command = DicomIO.Read(c, ref pos, c.Length, true, Encoding.ASCII);
-                    }
-                    if (control == 2 || control == 3 && BitConverter.ToUInt16((byte[])command.Items[0x00000800]) == 0x0101)
+                        command = DicomIO.Parse(commandBytes.ToArray(), DicomTransferSyntax.ImplicitVRLittleEndian, Encoding.ASCII);
+                    if (control == 2 || control == 3 && command.Number(0x00000800) == 0x0101)
                     {
                         data = control == 2 ? dataBytes.ToArray() : null;
                         return 4;
@@ -450,7 +446,7 @@ namespace Dicom.Network
                             if (link.Receive(out command, out data, out _, out _) != 4)
                                 throw new IOException("Association aborted by " + calledAe);
                         }
-                        while (!r.Respond(command, data == null ? null : Parse(data, syntax, Encoding.Latin1)));
+                        while (!r.Respond(command, data == null ? null : DicomIO.Parse(data, syntax, Encoding.Latin1)));
                     }
                     link.Write(5, new byte[4]);
                     link.Read(out type);
@@ -461,15 +457,6 @@ namespace Dicom.Network
 
         public void Release(int millisecondsTimeout)
         {
-        }
-
-        internal static DicomDataset Parse(byte[] data, DicomTransferSyntax syntax, Encoding encoding)
-        {
-            int pos = 0;
-            var ds = DicomIO.Read(data, ref pos, data.Length, syntax.IsImplicit, encoding);
-            ds.Raw = data;
-            ds.Syntax = syntax;
-            return ds;
         }
     }
 
@@ -528,7 +515,7 @@ namespace Dicom.Network
                     else if (type == 4)
                     {
                         var response = Handle(command, data, association.PresentationContexts.First(p => p.ID == context).Accepted);
-                        var reply = new DicomDataset().Add(0x00000100, (ushort)(BitConverter.ToUInt16((byte[])command.Items[0x00000100]) | 0x8000))
+                        var reply = new DicomDataset().Add(0x00000100, (ushort)(command.Number(0x00000100) | 0x8000))
                             .Add(0x00000120, command.Items[0x00000110]).Add(0x00000800, (ushort)0x0101).Add(0x00000900, response.Status.Code);
                         foreach (var tag in new uint[] { 0x00000002, 0x00001000 }.Where(command.Items.ContainsKey))
                             reply.Add(tag, command.Items[tag]);
@@ -546,9 +533,9 @@ namespace Dicom.Network
 
         private DicomResponse Handle(DicomDataset command, byte[] data, DicomTransferSyntax syntax)
         {
-            if (BitConverter.ToUInt16((byte[])command.Items[0x00000100]) == 0x0030)
+            if (command.Number(0x00000100) == 0x0030)
                 return ((IDicomCEchoProvider)this).OnCEchoRequest(new DicomCEchoRequest(command));
-            var request = new DicomCStoreRequest(command, DicomClient.Parse(data, syntax, encoding));
+            var request = new DicomCStoreRequest(command, DicomIO.Parse(data, syntax, encoding));
             try
             {
                 return ((IDicomCStoreProvider)this).OnCStoreRequest(request);
