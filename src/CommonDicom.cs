@@ -125,13 +125,12 @@ namespace Fendavia
             
             try
             {
-                // A network failure is logged and the method then yields whatever responses
-                // arrived before it.
                 client.SendAsync(remoteHost, remotePort, false, callingAET, calledAET, 5000).GetAwaiter().GetResult();
             }
             catch (Exception s)
             {
                 Logger.Error(s.Message);
+                throw;
             }
             foreach (DicomDataset ds in tmp)
             {

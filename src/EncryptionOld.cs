@@ -27,7 +27,7 @@ namespace Fendavia
                     key;
                 // The tool is looked up in the current working directory, not the program folder.
                 processStartInfo.FileName = System.IO.Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
-                Process EncProcess = new Process();
+                using Process EncProcess = new Process();
                 EncProcess.StartInfo = processStartInfo;
                 EncProcess.Start();
                 // Waits at most six minutes, then kills the tool.
@@ -37,9 +37,7 @@ namespace Fendavia
                     EncProcess.Kill();
                 }
 
-                // True means the tool was started, not that it succeeded; its exit code is never
-                // read.
-                return true;
+                return EncProcess.HasExited && EncProcess.ExitCode == 0;
             }
             catch (Exception ex)
             {
@@ -61,7 +59,7 @@ namespace Fendavia
                     "<ENCRYPTION_KEY_PREFIX>" +
                     key;
                 processStartInfo.FileName = System.IO.Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
-                Process EncProcess = new Process();
+                using Process EncProcess = new Process();
                 EncProcess.StartInfo = processStartInfo;
                 EncProcess.Start();
                 EncProcess.WaitForExit(360000);

@@ -42,14 +42,12 @@ namespace Fendavia
 
         private static void ThreadSafeWrite(string filename, string message)
         {
-            // The file is opened outside the lock, so two threads writing at once can collide on
-            // opening; the catch only covers the write.
-            using (FileStream fileStream = new FileStream(filename, FileMode.Append, FileAccess.Write, FileShare.Read))
-            using (StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.UTF8))
+            lock (locker)
             {
                 try
                 {
-                    lock (locker)
+                    using (FileStream fileStream = new FileStream(filename, FileMode.Append, FileAccess.Write, FileShare.Read))
+                    using (StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.UTF8))
                     {
                         streamWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.ffff") + " " + message);
                     }

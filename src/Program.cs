@@ -41,7 +41,7 @@ namespace Fendavia
                             Print(wl);
                     break;
                 case "encrypt":
-                    EncryptionOld.EncryptFile(args[1], args[2]);
+                    Environment.ExitCode = EncryptionOld.EncryptFile(args[1], args[2]) ? 0 : 1;
                     break;
                 case "decrypt":
                     EncryptionOld.DecryptFile(args[1], args[2]);

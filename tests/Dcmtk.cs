@@ -57,7 +57,7 @@ namespace Fendavia.Tests
 
         public static string Dicom(string path, string dump)
         {
-            File.WriteAllText(path + ".dump", dump);
+            File.WriteAllText(path + ".dump", dump, System.Text.Encoding.Latin1);
             Run("dump2dcm", "-q \"" + path + ".dump\" \"" + path + "\"");
             File.Delete(path + ".dump");
             return path;
@@ -66,7 +66,7 @@ namespace Fendavia.Tests
         public static string Image(string uid, string modality, string patID)
         {
             return string.Format("(0008,0016) UI ={0}\n(0008,0018) UI [{1}]\n(0008,0020) DA [20261201]\n(0008,0060) CS [{2}]\n" +
-                "(0010,0010) PN [Muster^Erika]\n(0010,0020) LO [{3}]\n(0010,0030) DA [19800315]\n(0020,000d) UI [1.2.3.9]\n",
+                "(0010,0010) PN [Müller^Erika]\n(0010,0020) LO [{3}]\n(0010,0030) DA [19800315]\n(0020,000d) UI [1.2.3.9]\n",
                 modality == "SR" ? "ComprehensiveSRStorage" : "SecondaryCaptureImageStorage", uid, modality, patID);
         }
     }

@@ -26,7 +26,7 @@ namespace Fendavia.Tests
 
             Assert.Equal(new[] { "1.2.3.9.1", "1.2.3.9.2" }, images.Select(x => x.SOPInstanceUID));
             var p = images[1].Study.Patient;
-            Assert.Equal(("P2", "Muster", "Erika", new DateTime(1980, 3, 15)), (p.PatID, p.Lastname, p.Firstname, p.Birthdate));
+            Assert.Equal(("P2", "Müller", "Erika", new DateTime(1980, 3, 15)), (p.PatID, p.Lastname, p.Firstname, p.Birthdate));
             Assert.Equal(("1.2.3.9", new DateTime(2026, 12, 1)), (images[1].Study.StudyInstanceUID, images[1].Study.StudyDate));
             Assert.Equal(Path.Combine(folder, "b.dcm"), images[1].Location);
         }

@@ -22,10 +22,12 @@ namespace Fendavia.Tests
         }
 
         [Fact]
-        public void EncryptFileFailsWithoutTheEncryptorInTheWorkingDirectory()
+        public void EncryptFileFailsWhenTheEncryptorFailsOrIsMissingFromTheWorkingDirectory()
         {
             var folder = Dcmtk.NewFolder();
             File.WriteAllText(Path.Combine(folder, "plain"), "x");
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            Assert.False(EncryptionOld.EncryptFile(Path.Combine(folder, "missing"), Path.Combine(folder, "crypt")));
             Directory.SetCurrentDirectory(folder);
             try
             {

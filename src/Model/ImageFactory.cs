@@ -17,7 +17,7 @@ namespace Fendavia.Model
         /// <summary>
         /// Files are opened with this character set as fallback for text that declares none.
         /// </summary>
-        private static System.Text.Encoding encoding = DicomEncoding.GetEncoding("ISO 22 IR 101");
+        private static System.Text.Encoding encoding = DicomEncoding.GetEncoding("ISO_IR 101");
 
         public static tblImage CreateImage(FileInfo fi)
         {

@@ -218,8 +218,9 @@ namespace Dicom
         public static Encoding GetEncoding(string charset)
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            var term = charset.Trim().Split('\\', ' ', '_').Last();
-            return term == "192" ? Encoding.UTF8 : Parts.TryGetValue(term, out var part) ? Encoding.GetEncoding("iso-8859-" + part) : Encoding.Latin1;
+            var term = charset.Trim().Split('\\').Last();
+            var ir = term.StartsWith("ISO_IR ") || term.StartsWith("ISO 2022 IR ") ? term.Split(' ').Last() : "";
+            return ir == "192" ? Encoding.UTF8 : Parts.TryGetValue(ir, out var part) ? Encoding.GetEncoding("iso-8859-" + part) : Encoding.ASCII;
         }
     }
 
