@@ -45,9 +45,9 @@ namespace Fendavia
             int sentcounter = 0;
             Logger.Debug("Step 3");
 
-            var counts = images.ToArray();
-            Logger.Debug(counts.Length.ToString());
-            for (int i = 0; i < counts.Length; i++)
+            var imageArray = images.ToArray();
+            Logger.Debug(imageArray.Length.ToString());
+            for (int i = 0; i < imageArray.Length; i++)
             {
                 Logger.Debug(i.ToString());
             }
@@ -111,14 +111,14 @@ namespace Fendavia
         /// </summary>
         public static IEnumerable<tblWorklist> QueryWorklist(string calledAET, string remoteHost, int remotePort, DateTime start, DateTime end, string callingAET = "CALRATRO")
         {
-            var tmp = new List<DicomDataset>();
+            var responses = new List<DicomDataset>();
             // Only the scheduled date range and the station AE title are filled in as filters; the
             // other keys are left open.
             var cfind = DicomCFindRequest.CreateWorklistQuery(null, null, callingAET, null, "", new Dicom.DicomDateRange(start, end));
             cfind.OnResponseReceived =
               (DicomCFindRequest rq, DicomCFindResponse rp) =>
               {
-                      tmp.Add(rp.Dataset);
+                      responses.Add(rp.Dataset);
               };
             var client = new DicomClient();
             client.AddRequest(cfind);
@@ -127,12 +127,12 @@ namespace Fendavia
             {
                 client.SendAsync(remoteHost, remotePort, false, callingAET, calledAET, 5000).GetAwaiter().GetResult();
             }
-            catch (Exception s)
+            catch (Exception e)
             {
-                Logger.Error(s.Message);
+                Logger.Error(e.Message);
                 throw;
             }
-            foreach (DicomDataset ds in tmp)
+            foreach (DicomDataset ds in responses)
             {
                 // The final pending/success response carries no dataset, so null entries are
                 // expected.

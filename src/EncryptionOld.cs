@@ -45,7 +45,7 @@ namespace Fendavia
             }
         }
 
-        public static void DecryptFile(string inputFile, string fsDrypt)
+        public static void DecryptFile(string inputFile, string decryptedFile)
         {
             try
             {
@@ -54,7 +54,7 @@ namespace Fendavia
                     "D;" +
                     inputFile +
                     ";" +
-                    fsDrypt +
+                    decryptedFile +
                     ";" +
                     "<ENCRYPTION_KEY_PREFIX>" +
                     key;

@@ -21,7 +21,7 @@ namespace Fendavia
                     Thread.Sleep(Timeout.Infinite);
                     break;
                 case "send":
-                    CommonDicom.SendImages(ImageFactory.CreateImagesParalell(Config.DCMFolder), Config.RemoteAET, Config.RemoteHost, Config.RemotePort,
+                    CommonDicom.SendImages(ImageFactory.CreateImagesParallel(Config.DCMFolder), Config.RemoteAET, Config.RemoteHost, Config.RemotePort,
                         (percent, message) => Console.WriteLine("{0}% {1}", percent, message), Config.MyAET);
                     break;
                 case "worklist":

@@ -22,7 +22,7 @@ namespace Fendavia.Tests
             Dcmtk.Dicom(Path.Combine(folder, "a.dcm"), Dcmtk.Image("1.2.3.9.1", "OT", "P1"));
             File.WriteAllText(Path.Combine(folder, "note.txt"), "no DICOM");
 
-            var images = ImageFactory.CreateImagesParalell(folder);
+            var images = ImageFactory.CreateImagesParallel(folder);
 
             Assert.Equal(new[] { "1.2.3.9.1", "1.2.3.9.2" }, images.Select(x => x.SOPInstanceUID));
             var p = images[1].Study.Patient;
@@ -61,7 +61,7 @@ namespace Fendavia.Tests
             Dcmtk.Dicom(Path.Combine(folder, "a.dcm"), Dcmtk.Image("1.2.3.9.1", "OT", "P1"));
             Dcmtk.Dicom(Path.Combine(folder, "b.dcm"), Dcmtk.Image("1.2.3.9.2", "SR", "P1"));
             var busy = Dcmtk.Dicom(Path.Combine(folder, "c.dcm"), Dcmtk.Image("1.2.3.9.3", "OT", "P1"));
-            var images = ImageFactory.CreateImagesParalell(folder);
+            var images = ImageFactory.CreateImagesParallel(folder);
             images.Add(new tblImage() { SOPInstanceUID = "1.2.3.9.4", Location = Path.Combine(folder, "gone.dcm") });
             var port = Dcmtk.FreePort();
             var progress = new List<(int, string)>();

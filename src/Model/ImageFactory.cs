@@ -77,7 +77,7 @@ namespace Fendavia.Model
         /// Reads files in parallel; results are sorted by SOP instance UID since the bag has no
         /// stable order, and nulls are removed.
         /// </summary>
-        public static List<tblImage> CreateImagesParalell(string folder, SearchOption searchOption = SearchOption.TopDirectoryOnly)
+        public static List<tblImage> CreateImagesParallel(string folder, SearchOption searchOption = SearchOption.TopDirectoryOnly)
         {
             var bag = new ConcurrentBag<tblImage>();
             if (!Directory.Exists(folder)) return bag.ToList();
