@@ -114,7 +114,7 @@ namespace Fendavia
             var responses = new List<DicomDataset>();
             // Only the scheduled date range and the station AE title are filled in as filters; the
             // other keys are left open.
-            var cfind = DicomCFindRequest.CreateWorklistQuery(null, null, callingAET, null, "", new Dicom.DicomDateRange(start, end));
+            var cfind = DicomCFindRequest.CreateWorklistQuery(null, null, callingAET, null, "", new DicomDateRange(start, end));
             cfind.OnResponseReceived =
               (DicomCFindRequest rq, DicomCFindResponse rp) =>
               {
@@ -147,8 +147,7 @@ namespace Fendavia
                     // Only the first scheduled procedure step is used; an empty sequence throws
                     // here and the entry is dropped by the catch.
                     var procedureStep = procedureStepSq.First();
-                    DicomSequence otherPatID = null;
-                    var ok = ds.TryGetSequence(DicomTag.OtherPatientIDsSequence, out otherPatID);
+                    ds.TryGetSequence(DicomTag.OtherPatientIDsSequence, out DicomSequence otherPatID);
                     // "^" as the default gives empty first and last names instead of a parse
                     // failure.
                     var patname = new DicomPersonName(DicomTag.PatientName, ds.GetSingleValueOrDefault(DicomTag.PatientName, "^"));
@@ -180,16 +179,13 @@ namespace Fendavia
                             Sex = sex
                         }
                     };
-                    otherPatID = null;
                 }
                 catch (Exception e)
                 {
                     Logger.Error(e.Message);
-                    wl = null;
                 }
                 if (wl != null)
                     yield return wl;
-                wl = null;
             }
         }
 

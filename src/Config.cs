@@ -130,7 +130,7 @@ namespace Fendavia
             TimeFormat = g.GetString("TimeFormat", "HHmm");
             StoreSCPPort = g.GetInt("StoreSCPPort", 121);
 
-            Temp = g.GetString("Temp", System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Temp"));
+            Temp = g.GetString("Temp", Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Temp"));
 
             AETS = g.GetString("AETS", "");
             IsAutoSend = g.GetBoolean("IsAutoSend", false);
@@ -147,8 +147,8 @@ namespace Fendavia
             // alone loses the stored value.
             IsUseStudyDate = g.GetBoolean("IsUeStudyDate", true);
             WorklistPort = g.GetInt("WorklistPort", 0);
-            GDTFolder = g.GetString("GDTFolder", System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "GDT"));
-            DCMFolder = g.GetString("DCMFolder", System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "DCM"));
+            GDTFolder = g.GetString("GDTFolder", Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "GDT"));
+            DCMFolder = g.GetString("DCMFolder", Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "DCM"));
             IsSendImagesOnImport = g.GetBoolean("IsSendImagesOnImport", true);
             VarioGDTFolder = g.GetString("VarioGDTFolder", "C:\\Programs\\VARIOSTORAGE\\GDT");
             // Rebuilds MimicAETS from AETS, replacing any list bound to the UI.

@@ -112,7 +112,7 @@ namespace Fendavia
                 var modality = request.Dataset.GetSingleValue<string>(DicomTag.Modality);
 
                 var folder = Path.GetFullPath(Common.DCMFolder);
-                var path = Path.GetFullPath(System.IO.Path.Combine(folder, imgUID) + GetExtension(modality));
+                var path = Path.GetFullPath(Path.Combine(folder, imgUID) + GetExtension(modality));
 
                 // The trailing separator keeps a sibling folder such as "DCM2" from passing the
                 // prefix check for "DCM".

@@ -26,7 +26,7 @@ namespace Fendavia
                     "<ENCRYPTION_KEY_PREFIX>" +
                     key;
                 // The tool is looked up in the current working directory, not the program folder.
-                processStartInfo.FileName = System.IO.Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
+                processStartInfo.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
                 using Process EncProcess = new Process();
                 EncProcess.StartInfo = processStartInfo;
                 EncProcess.Start();
@@ -39,7 +39,7 @@ namespace Fendavia
 
                 return EncProcess.HasExited && EncProcess.ExitCode == 0;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -58,7 +58,7 @@ namespace Fendavia
                     ";" +
                     "<ENCRYPTION_KEY_PREFIX>" +
                     key;
-                processStartInfo.FileName = System.IO.Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
+                processStartInfo.FileName = Path.Combine(Directory.GetCurrentDirectory(), "CalratroEnc.exe");
                 using Process EncProcess = new Process();
                 EncProcess.StartInfo = processStartInfo;
                 EncProcess.Start();

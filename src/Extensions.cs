@@ -37,11 +37,9 @@ namespace Fendavia
         /// </summary>
         public static DateTime ResolveDate(this string s, string format)
         {
-            DateTime dateTime = DateTime.MinValue;
-            var success = DateTime.TryParseExact(s, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime);
-            if (success) return dateTime;
+            if (DateTime.TryParseExact(s, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dateTime)) return dateTime;
 
-            success = DateTime.TryParse(s, out dateTime);
+            DateTime.TryParse(s, out dateTime);
             return dateTime;
         }
         public static void AppendLineEx(this StringBuilder sb, string line)
@@ -61,12 +59,9 @@ namespace Fendavia
                 var dfi = Thread.CurrentThread.CurrentCulture.DateTimeFormat;
                 dateFmt = dfi.GetAllDateTimePatterns();
             }
-            var tmpDate = DateTime.MinValue;
             if (DateTime.TryParseExact(dateTimeStr, dateFmt, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime dateValue))
-                tmpDate = dateValue;
-            else
-                tmpDate = Convert.ToDateTime(dateTimeStr);
-            return tmpDate;
+                return dateValue;
+            return Convert.ToDateTime(dateTimeStr);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Fendavia.Model
             var dataset = DicomFile.Open(fi.FullName, encoding).Dataset;
 
             var patname = new DicomPersonName(DicomTag.PatientName, dataset.GetSingleValueOrDefault(DicomTag.PatientName, ""));
-            var t = new tblImage()
+            return new tblImage()
             {
                 SOPInstanceUID = dataset.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, ""),
                 Location = fi.FullName,
@@ -58,7 +58,6 @@ namespace Fendavia.Model
                     StudyDate = dataset.GetSingleValueOrDefault(DicomTag.StudyDate, "").ResolveDate(Config.DateFormat)
                 }
             };
-            return t;
         }
         /// <summary>
         /// Lazy sequence that may contain nulls for unreadable files.
