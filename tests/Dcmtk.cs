@@ -11,7 +11,7 @@ using System.Threading;
 namespace Fendavia.Tests
 {
     /// <summary>
-    /// Starts Debian's dcmtk programs, the real peers of the DICOM jobs, and makes files with dump2dcm.
+    /// Starts Debian's dcmtk programs, the real peers of the DICOM traffic, and makes files with dump2dcm.
     /// </summary>
     static class Dcmtk
     {
