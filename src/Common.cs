@@ -7,8 +7,8 @@ using System.Text;
 namespace Fendavia
 {
     /// <summary>
-    /// Static helpers shared across the program: the receiver's folder, busy files and the GDT 2.1 form of
-    /// worklist entries (record 6302, ISO-8859-1, CR LF).
+    /// Static helpers shared across the program: the receiver's folder, busy files and the GDT 2.1
+    /// form of worklist entries (record 6302, ISO-8859-1, CR LF).
     /// </summary>
     public class Common
     {
